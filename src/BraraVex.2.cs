@@ -53,7 +53,7 @@ internal void Confirm(){timer.Stop();if(Current==latest)return;Current=latest;ch
 public void Reset(){latest=null;Confirm();}
 public void Dispose(){timer.Dispose();}}
 static class Updates{
-internal const string Feed="http://203.0.113.10:3001/file/braraVex/";
+internal static readonly string Feed=Common.Distribution+"/file/braraVex/";
 static readonly Regex VersionFormat=new Regex(@"^\d{1,6}\.\d{1,6}\.\d{1,6}(?:-[a-z0-9.]+)?$");
 public static async Task Check(IWin32Window owner,string current){
 string text;

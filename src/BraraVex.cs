@@ -369,7 +369,7 @@ namespace BraraVex
 
     internal static class Common
     {
-        public const string Distribution = "http://203.0.113.10:3001";
+        public static readonly string Distribution = Environment.GetEnvironmentVariable("ZALRINEX_DISTRIBUTION_URL") ?? "http://203.0.113.10:3001";
         public const string ContentBridge = "https://zalrinex-service.example/_service";
         /// <summary>
         /// Invalid UTF-8 throws instead of being replaced silently, and no BOM is written.

@@ -20,7 +20,7 @@ namespace BraraVex
 {
     internal static class GameLaunch
     {
-        private const string LoginHost = "login.us.wizard101.com";
+        private static readonly string LoginHost = Environment.GetEnvironmentVariable("ZALRINEX_LOGIN_HOST") ?? "login.us.wizard101.com";
         private const int LoginPort = 12000;
         private static readonly Encoding Latin = Encoding.GetEncoding(28591);
         private static readonly SemaphoreSlim SteamLock = new SemaphoreSlim(1);

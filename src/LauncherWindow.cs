@@ -241,7 +241,8 @@ namespace BraraVex {
                     GetWindowRect(message.HWnd, out WindowRectangle bounds)) {
                 long value = message.LParam.ToInt64();
                 int x = unchecked((short)value), y = unchecked((short)(value >> 16));
-                int border = Math.Max(5, DeviceDpi * 6 / 96);
+                int dpi; using (Graphics graphics = CreateGraphics()) dpi = (int)graphics.DpiX;
+                int border = Math.Max(5, dpi * 6 / 96);
                 bool left = x < bounds.Left + border;
                 bool right = x >= bounds.Right - border;
                 bool top = y < bounds.Top + border;
@@ -374,7 +375,7 @@ namespace BraraVex {
                     if (!Uri.TryCreate(requested, UriKind.Absolute, out destination) || destination.UserInfo.Length > 0 ||
                             (destination.Scheme != Uri.UriSchemeHttp && destination.Scheme != Uri.UriSchemeHttps))
                         throw new ArgumentException(UiLocale.Text("只能打开网站链接。"));
-                    if (classic.IsOffline && destination.Host == "203.0.113.10") return false;
+                    if (classic.IsOffline && destination.Host == new Uri(Common.Distribution).Host) return false;
                     OpenBrowser(destination.AbsoluteUri);
                     return true;
                 }
@@ -415,7 +416,7 @@ namespace BraraVex {
                         if (key != "wiz" && key != "pir") throw new ArgumentException(UiLocale.Text("未知的游戏。"));
                         string root = key == "wiz" ? data.Settings.wizardRoot : data.Settings.pirateRoot;
                         if (!Path.IsPathRooted(root)) throw new InvalidOperationException(UiLocale.Text("请先选择游戏目录。"));
-                        GameLaunch.Run(Path.Combine(root, "PatchClient", "BankA", "Configurator.exe"));
+                        GameLaunch.Run(Path.Combine(root, "PatchClient", "BankA", "Configurator.exe"), new string[0]);
                     });
                 case "steam-path": return new { value = SteamLibrary.Find() };
                 case "steam-libraries":
@@ -541,10 +542,10 @@ namespace BraraVex {
                 using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(
                         shutdown.Token, onlineServices?.Token ?? CancellationToken.None)) {
                     timeout.CancelAfter(TimeSpan.FromSeconds(12));
-                    string target = "http://203.0.113.10:3001" + path + request.Query;
+                    string target = Common.Distribution + path + request.Query;
                     if (!image) {
                         string text = (await Common.ReadText(target, 1024 * 1024, timeout.Token))
-                            .Replace("http://203.0.113.10:3001/img/", "https://zalrinex-service.example/_service/img/");
+                            .Replace(Common.Distribution + "/img/", "https://zalrinex-service.example/_service/img/");
                         e.Response = environment.CreateWebResourceResponse(
                             new MemoryStream(Common.Utf8.GetBytes(text)), 200, "OK",
                             Cors + "Content-Type: application/json; charset=utf-8\r\nX-Content-Type-Options: nosniff");
@@ -785,7 +786,7 @@ namespace BraraVex {
         private bool shellReady;
         private readonly string onlineOrchard;
         private const string OfflineOrchard = "https://zalrinex-content.example/index.html";
-        private const string DefaultOrchard = "http://203.0.113.10:3001/file/zalrinex-content/orchard/index.html";
+        private static readonly string DefaultOrchard = Common.Distribution + "/file/zalrinex-content/orchard/index.html";
         private const string GuideUrl = "https://www.wizard101.com/w101playersguide";
         private const string VideoUrl = "https://player.bilibili.com/player.html?bvid=BV1sds66WEdJ&page=1&autoplay=0";
         private async Task ShowPortal(string name) {
@@ -874,7 +875,7 @@ namespace BraraVex {
                         socket.Options.KeepAliveInterval = TimeSpan.FromSeconds(45);
                         using (var connect = CancellationTokenSource.CreateLinkedTokenSource(cancellation)) {
                             connect.CancelAfter(TimeSpan.FromSeconds(8));
-                            await socket.ConnectAsync(new Uri("ws://203.0.113.10:8000/presence"), connect.Token);
+                            await socket.ConnectAsync(new Uri("ws://" + new Uri(Common.Distribution).Host + ":8000/presence"), connect.Token);
                         }
                         byte[] buffer = new byte[2048];
                         int frameLength = 0;
