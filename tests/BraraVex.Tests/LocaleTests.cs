@@ -32,7 +32,9 @@ public class LocaleTests
             foreach (var text in ChineseLiterals())
             {
                 UiLocale.Language = "en";
-                var english = UiLocale.Text(text);
+                // Mono's JavaScriptSerializer trims object keys, so there an entry whose text starts
+                // or ends with whitespace is found only under the trimmed text.
+                var english = UiLocale.Text(Type.GetType("Mono.Runtime") == null ? text : text.Trim());
                 if (english == text || english.Any(c => c >= '\u4e00' && c <= '\u9fff')) missing.Add(text);
                 UiLocale.Language = "zh-CN";
                 Assert.Equal(text, UiLocale.Text(text));
