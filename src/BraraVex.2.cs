@@ -41,7 +41,7 @@ public PresenceDisplay(Action<int?>changed){this.changed=changed;timer.Tick+=(se
 /// The first value and any null sample apply immediately. A drop from 10 to 7 starts the timer only
 /// if it is idle, so repeated drops do not push the deadline back.
 /// </summary>
-public void Sample(int? count){latest=count;if(!Current.HasValue||count.HasValue&&count.Value>=Current.Value)Confirm();else if(!timer.Enabled)timer.Start();}
+public void Sample(int? count){latest=count;if(!Current.HasValue||!count.HasValue||count.Value>=Current.Value)Confirm();else if(!timer.Enabled)timer.Start();}
 /// <summary>
 /// Raises changed only when the shown value really differs, so repeated confirmations of the same
 /// value are silent.
