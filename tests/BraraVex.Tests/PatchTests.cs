@@ -66,7 +66,7 @@ public sealed class PatchTests : IDisposable
             string path = context.Request.Url.AbsolutePath;
             byte[] body = path == "/file/zalrinex-patch/zh.wad" ? served : path != "/file/zalrinex-patch/latest.json" ? null
                 : Encoding.UTF8.GetBytes("{\"full\":{\"version\":\"1.2.3\",\"file\":\"zh.wad\",\"sha256\":\"" +
-                    BitConverter.ToString(SHA256.Create().ComputeHash(patch)).Replace("-", "").ToLowerInvariant() +
+                    Common.Hex(SHA256.Create().ComputeHash(patch)) +
                     "\",\"size\":" + patch.Length + "}}");
             context.Response.KeepAlive = false;
             context.Response.StatusCode = body == null ? 404 : 200;
