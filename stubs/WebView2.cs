@@ -252,7 +252,7 @@ namespace Microsoft.Web.WebView2.Core
 
         internal Task<Dictionary<string, object>> Call(string method, object parameters = null)
         {
-            return browser.Call(method, parameters, session);
+            return browser.Call(method, parameters, method.StartsWith("Browser.", StringComparison.Ordinal) ? null : session);
         }
         // Commands whose answer nobody waits for; a failed one is dropped, as a closed page drops it.
         internal void Send(string method, object parameters = null) { Call(method, parameters).ContinueWith(call => call.Exception, TaskContinuationOptions.OnlyOnFaulted); }
@@ -418,7 +418,7 @@ namespace Microsoft.Web.WebView2.WinForms
     {
         private readonly System.Windows.Forms.Timer follow = new System.Windows.Forms.Timer { Interval = 100 };
         private Rectangle placed;
-        private bool shown;
+        private bool shown, moving;
 
         public CoreWebView2 CoreWebView2 { get; private set; }
         public Color DefaultBackgroundColor { get { return BackColor; } set { BackColor = value; } }
@@ -450,16 +450,27 @@ namespace Microsoft.Web.WebView2.WinForms
         }
 
         // Lays the Chromium window over the control, or moves it off screen while the control is hidden.
-        private void Follow()
+        // Under a window manager the minimised state hides it (and must be left before a move); without
+        // one only the move off screen does. A step that fails is tried again on the next tick.
+        private async void Follow()
         {
             bool visible = OnScreen();
             Rectangle target = visible ? RectangleToScreen(ClientRectangle) : new Rectangle(-32000, -32000, Math.Max(Width, 200), Math.Max(Height, 200));
-            if (target == placed && visible == shown) return;
-            placed = target;
-            CoreWebView2.Send("Browser.setWindowBounds", new { windowId = CoreWebView2.WindowId,
-                bounds = new { left = target.X, top = target.Y, width = Math.Max(target.Width, 1), height = Math.Max(target.Height, 1) } });
-            if (visible && !shown) CoreWebView2.Send("Page.bringToFront");
-            shown = visible;
+            if (moving || (target == placed && visible == shown)) return;
+            moving = true;
+            try {
+                if (visible && !shown) await Bounds(new { windowState = "normal" });
+                await Bounds(new { left = target.X, top = target.Y, width = Math.Max(target.Width, 1), height = Math.Max(target.Height, 1) });
+                if (!visible) await Bounds(new { windowState = "minimized" });
+                else if (!shown) await CoreWebView2.Call("Page.bringToFront");
+                placed = target; shown = visible;
+            } catch (Exception error) when (error is InvalidOperationException || error is IOException) {
+            } finally { moving = false; }
+        }
+
+        private Task Bounds(object bounds)
+        {
+            return CoreWebView2.Call("Browser.setWindowBounds", new { windowId = CoreWebView2.WindowId, bounds });
         }
 
         protected override void Dispose(bool disposing)
