@@ -2,23 +2,22 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using BraraVex;
+using BraraVex.Stubs;
 using Xunit;
 
-// The listener takes the port of ZALRINEX_DISTRIBUTION_URL (test.runsettings), so every test that
-// serves it belongs to this collection and none run at the same time.
+// The distribution server stand-in takes the port of ZALRINEX_DISTRIBUTION_URL (test.runsettings), so
+// every test that serves it belongs to this collection and none run at the same time.
 [Collection("distribution server")]
 public sealed class PatchTests : IDisposable
 {
-    private readonly HttpListener server = new HttpListener();
-    private readonly string root = Temporary(), profile = Temporary(), data, live;
+    private readonly string root = Temporary(), profile = Temporary(), site = Temporary(), data, live, served;
     private readonly byte[] english = Archive("english text"), patch = Archive("chinese text");
     private readonly LanguagePatches patches;
-    private byte[] served;
+    private readonly DistributionServer server;
 
     public PatchTests()
     {
@@ -27,16 +26,20 @@ public sealed class PatchTests : IDisposable
         File.WriteAllText(Path.Combine(root, "Bin", "WizardGraphicalClient.exe"), "");
         File.WriteAllBytes(live, english);
         patches = new LanguagePatches(profile);
-        served = patch;
-        server.Prefixes.Add("http://127.0.0.1:38731/");
+        served = Path.Combine(site, "file", "zalrinex-patch", "zh.wad");
+        Directory.CreateDirectory(Path.GetDirectoryName(served));
+        File.WriteAllBytes(served, patch);
+        File.WriteAllText(Path.Combine(site, "file", "zalrinex-patch", "latest.json"),
+            "{\"full\":{\"version\":\"1.2.3\",\"file\":\"zh.wad\",\"sha256\":\"" + Common.Hex(SHA256.Create().ComputeHash(patch)) +
+            "\",\"size\":" + patch.Length + "}}");
+        server = new DistributionServer(site, new Uri(Common.Distribution).Port, 0);
         server.Start();
-        Task.Run(Serve);
     }
 
     public void Dispose()
     {
-        server.Close();
-        Directory.Delete(root, true); Directory.Delete(profile, true);
+        server.Stop();
+        Directory.Delete(root, true); Directory.Delete(profile, true); Directory.Delete(site, true);
     }
 
     private static string Temporary()
@@ -54,24 +57,6 @@ public sealed class PatchTests : IDisposable
             writer.Write((uint)(14 + 21 + name.Length)); writer.Write((uint)body.Length); writer.Write(0u);
             writer.Write((byte)0); writer.Write(0u); writer.Write((uint)name.Length); writer.Write(name); writer.Write(body);
             writer.Flush(); return stream.ToArray();
-        }
-    }
-
-    private async Task Serve()
-    {
-        while (server.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await server.GetContextAsync(); } catch (Exception) { return; }
-            string path = context.Request.Url.AbsolutePath;
-            byte[] body = path == "/file/zalrinex-patch/zh.wad" ? served : path != "/file/zalrinex-patch/latest.json" ? null
-                : Encoding.UTF8.GetBytes("{\"full\":{\"version\":\"1.2.3\",\"file\":\"zh.wad\",\"sha256\":\"" +
-                    Common.Hex(SHA256.Create().ComputeHash(patch)) +
-                    "\",\"size\":" + patch.Length + "}}");
-            context.Response.KeepAlive = false;
-            context.Response.StatusCode = body == null ? 404 : 200;
-            if (body != null) context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
         }
     }
 
@@ -98,7 +83,7 @@ public sealed class PatchTests : IDisposable
     [Fact]
     public async Task DownloadWithOtherHashFailsAndLeavesLiveArchive()
     {
-        served = Archive("chinese tex!");
+        File.WriteAllBytes(served, Archive("chinese tex!"));
         await Assert.ThrowsAsync<InvalidDataException>(() => patches.Activate(root, "full", false));
         Assert.Equal(english, File.ReadAllBytes(live));
         Assert.Equal(new[] { live }, Directory.GetFiles(data));
