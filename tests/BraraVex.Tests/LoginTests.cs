@@ -64,14 +64,16 @@ public class LoginTests : IDisposable
 
     private string ArgumentsFile { get { return Path.Combine(root, "Bin", "WizardGraphicalClient.exe.args"); } }
 
-    /// <summary>The client stand-in is started without waiting for it, so its record may come a little later.</summary>
-    private async Task<string[]> ClientArguments()
+    private Task<string[]> ClientArguments() { return Recorded(ArgumentsFile); }
+
+    /// <summary>The stand-ins are started without waiting for them, so their record may come a little later.</summary>
+    internal static async Task<string[]> Recorded(string file)
     {
-        for (var waited = 0; !File.Exists(ArgumentsFile) && waited < 10000; waited += 50) await Task.Delay(50);
-        return File.ReadAllLines(ArgumentsFile);
+        for (var waited = 0; !File.Exists(file) && waited < 10000; waited += 50) await Task.Delay(50);
+        return File.ReadAllLines(file);
     }
 
-    private static string RepositoryRoot()
+    internal static string RepositoryRoot()
     {
         var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
         while (directory != null && !Directory.Exists(Path.Combine(directory.FullName, "stubs", "game"))) directory = directory.Parent;
@@ -79,8 +81,9 @@ public class LoginTests : IDisposable
         return directory.FullName;
     }
 
-    /// <summary>Copies the folder; the scripts named *.exe are made executable again where File.Copy drops the bit.</summary>
-    private static void Copy(string source, string target)
+    /// <summary>Copies the folder, following symbolic links as `cp -rL` does; the scripts named *.exe are made
+    /// executable again where File.Copy drops the bit.</summary>
+    internal static void Copy(string source, string target)
     {
         foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories).Where(path => !path.Contains(".args")))
         {
