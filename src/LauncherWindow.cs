@@ -325,7 +325,7 @@ namespace BraraVex {
                     if (SteamFile.IsMatch(file)) {
                         try {
                             string full = Path.GetFullPath(file);
-                            if (full.StartsWith(SteamLibrary.Find().TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                            if (full.StartsWith(SteamLibrary.Find().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                                 return SteamLibrary.ReadSmall(full);
                         }
                         catch (DirectoryNotFoundException) { }
