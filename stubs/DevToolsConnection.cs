@@ -110,7 +110,7 @@ namespace Microsoft.Web.WebView2.Core
         // Closes one window; the browser ends with the last one.
         internal void CloseWindow(string targetId)
         {
-            if (Interlocked.Decrement(ref windows) > 0) Call("Target.closeTarget", new { targetId }).ContinueWith(call => call.Exception, TaskContinuationOptions.OnlyOnFaulted);
+            if (Interlocked.Decrement(ref windows) > 0) Send("Target.closeTarget", new { targetId });
             else Close();
         }
 
@@ -119,12 +119,18 @@ namespace Microsoft.Web.WebView2.Core
             if (closing) return;
             closing = true;
             try {
-                if (socket.State == WebSocketState.Open) Call("Browser.close").ContinueWith(call => call.Exception, TaskContinuationOptions.OnlyOnFaulted);
+                if (socket.State == WebSocketState.Open) Send("Browser.close");
                 if (!process.WaitForExit(3000)) process.Kill();
             } catch (Exception error) when (error is InvalidOperationException || error is System.ComponentModel.Win32Exception) { }
         }
 
         internal void Listen(string session, Action<string, Dictionary<string, object>> listener) { listeners[session] = listener; }
+
+        // A command whose answer nobody waits for; a failed one is dropped, as a closed page drops it.
+        internal void Send(string method, object parameters = null, string session = null)
+        {
+            Call(method, parameters, session).ContinueWith(call => call.Exception, TaskContinuationOptions.OnlyOnFaulted);
+        }
 
         internal async Task<Dictionary<string, object>> Call(string method, object parameters = null, string session = null)
         {

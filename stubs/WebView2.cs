@@ -254,8 +254,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             return browser.Call(method, parameters, method.StartsWith("Browser.", StringComparison.Ordinal) ? null : session);
         }
-        // Commands whose answer nobody waits for; a failed one is dropped, as a closed page drops it.
-        internal void Send(string method, object parameters = null) { Call(method, parameters).ContinueWith(call => call.Exception, TaskContinuationOptions.OnlyOnFaulted); }
+        internal void Send(string method, object parameters = null) { browser.Send(method, parameters, session); }
 
         private void OnBrowserExited()
         {
