@@ -77,7 +77,7 @@ namespace Microsoft.Web.WebView2.Core
             browser.process.EnableRaisingEvents = true;
             browser.process.Exited += delegate { if (!browser.closing) browser.Exited?.Invoke(); };
             AppDomain.CurrentDomain.ProcessExit += delegate { browser.Close(); };
-            Task.Run(browser.Receive);
+            _ = Task.Run(browser.Receive);
             await browser.Call("Browser.setDownloadBehavior", new { behavior = "deny" }).ConfigureAwait(false);
             return browser;
         }

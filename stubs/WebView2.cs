@@ -26,11 +26,11 @@ namespace Microsoft.Web.WebView2.Core
         public WebView2RuntimeNotFoundException() : base("Couldn't find a compatible Webview2 Runtime installation to host WebViews.") { HResult = unchecked((int)0x80070002); }
     }
 
-    public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
+    public enum CoreWebView2HostResourceAccessKind { Deny, DenyCors }
     public enum CoreWebView2WebResourceContext { All }
-    [Flags] public enum CoreWebView2WebResourceRequestSourceKinds { None = 0, Document = 1, All = -1 }
-    public enum CoreWebView2PermissionState { Default, Allow, Deny }
-    public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive, FrameRenderProcessExited }
+    public enum CoreWebView2WebResourceRequestSourceKinds { Document = 1 }
+    public enum CoreWebView2PermissionState { Deny }
+    public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive }
     public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
 
     public class CoreWebView2EnvironmentOptions
@@ -95,8 +95,7 @@ namespace Microsoft.Web.WebView2.Core
     {
         private Action completed;
         internal CoreWebView2Deferral(Action completed) { this.completed = completed; }
-        public void Complete() { Interlocked.Exchange(ref completed, null)?.Invoke(); }
-        public void Dispose() { Complete(); }
+        public void Dispose() { Interlocked.Exchange(ref completed, null)?.Invoke(); }
     }
 
     public class CoreWebView2WebResourceRequestedEventArgs : EventArgs
@@ -155,7 +154,6 @@ namespace Microsoft.Web.WebView2.Core
   const webview = {
     postMessage: data => send({kind: 'message', source: location.href, json: JSON.stringify(data)}),
     addEventListener: (type, f) => { if (type === 'message') listeners.add(f); },
-    removeEventListener: (type, f) => { if (type === 'message') listeners.delete(f); },
     hostObjects: new Proxy({}, {get: (_, name) => typeof name !== 'string' || name === 'then' ? undefined : method(name)})
   };
   window.chrome = window.chrome || {};
@@ -283,10 +281,7 @@ namespace Microsoft.Web.WebView2.Core
                     break;
                 case "Page.frameNavigated":
                     var frame = (Dictionary<string, object>)parameters["frame"];
-                    if (!frame.ContainsKey("parentId")) Source = (string)frame["url"] + DevToolsConnection.Value(frame, "urlFragment", "");
-                    break;
-                case "Page.navigatedWithinDocument":
-                    if ((string)parameters["frameId"] == TargetId) Source = (string)parameters["url"];
+                    if (!frame.ContainsKey("parentId")) Source = (string)frame["url"];
                     break;
                 case "Runtime.bindingCalled":
                     if ((string)parameters["name"] == "__webview2")
@@ -458,16 +453,16 @@ namespace Microsoft.Web.WebView2.WinForms
             if (moving || (target == placed && visible == shown)) return;
             moving = true;
             try {
-                if (visible && !shown) await Bounds(new { windowState = "normal" });
-                await Bounds(new { left = target.X, top = target.Y, width = Math.Max(target.Width, 1), height = Math.Max(target.Height, 1) });
-                if (!visible) await Bounds(new { windowState = "minimized" });
+                if (visible && !shown) await SetWindowBounds(new { windowState = "normal" });
+                await SetWindowBounds(new { left = target.X, top = target.Y, width = Math.Max(target.Width, 1), height = Math.Max(target.Height, 1) });
+                if (!visible) await SetWindowBounds(new { windowState = "minimized" });
                 else if (!shown) await CoreWebView2.Call("Page.bringToFront");
                 placed = target; shown = visible;
             } catch (Exception error) when (error is InvalidOperationException || error is IOException) {
             } finally { moving = false; }
         }
 
-        private Task Bounds(object bounds)
+        private Task SetWindowBounds(object bounds)
         {
             return CoreWebView2.Call("Browser.setWindowBounds", new { windowId = CoreWebView2.WindowId, bounds });
         }

@@ -9,7 +9,7 @@
 // {"action":"online","body":N}, N the number of presence sockets connected now, at each connect and
 // each change. Mono's HttpListener never completes a WebSocket upgrade, so that side is a TcpListener
 // with the handshake and frames of RFC 6455. Tests host it in-process; Main runs it on its own:
-//   mono DistributionServer.exe [--port N] FOLDER
+//   mono DistributionServer.exe FOLDER
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -24,7 +24,7 @@ using System.Threading.Tasks;
 
 namespace BraraVex.Stubs
 {
-    internal sealed class DistributionServer : IDisposable
+    internal sealed class DistributionServer
     {
         private static readonly Encoding Latin = Encoding.GetEncoding(28591);
         private readonly string folder;
@@ -72,8 +72,6 @@ namespace BraraVex.Stubs
             catch (AggregateException) { }
         }
 
-        public void Dispose() { Stop(); }
-
         /// <summary>Takes what accept gives until the server stops, and serves each on a task of its own.</summary>
         private async Task Accept<T>(Func<Task<T>> accept, Action<T> serve)
         {
@@ -100,7 +98,9 @@ namespace BraraVex.Stubs
                 if (file != null)
                     using (FileStream input = File.OpenRead(file))
                     {
-                        response.ContentType = ContentType(file);
+                        string extension = Path.GetExtension(file).ToLowerInvariant();
+                        response.ContentType = extension == "" ? "application/json; charset=utf-8" :
+                            extension == ".webp" ? "image/webp" : System.Web.MimeMapping.GetMimeMapping(file);
                         response.ContentLength64 = input.Length;
                         input.CopyTo(response.OutputStream);
                     }
@@ -120,35 +120,16 @@ namespace BraraVex.Stubs
             return full.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.Ordinal) && File.Exists(full) ? full : null;
         }
 
-        private static string ContentType(string file)
-        {
-            switch (Path.GetExtension(file).ToLowerInvariant())
-            {
-                case "": case ".json": return "application/json; charset=utf-8";
-                case ".html": return "text/html; charset=utf-8";
-                case ".png": return "image/png";
-                case ".jpg": return "image/jpeg";
-                case ".webp": return "image/webp";
-                case ".gif": return "image/gif";
-                default: return "application/octet-stream";
-            }
-        }
-
         private async Task Converse(TcpClient socket)
         {
             Client client = new Client { Socket = socket, Stream = socket.GetStream() };
-            // A blocked client fails its write after 5 seconds and is closed; closing ends any pending read.
-            client.Stream.WriteTimeout = 5000;
+            // Closing ends any pending read.
             using (socket)
             using (stopping.Token.Register(socket.Close))
             {
                 try
                 {
-                    bool upgraded;
-                    using (CancellationTokenSource timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
-                    using (timeout.Token.Register(socket.Close))
-                        upgraded = await Handshake(client.Stream).ConfigureAwait(false);
-                    if (!upgraded) return;
+                    if (!await Handshake(client.Stream).ConfigureAwait(false)) return;
                     Change(client, true);
                     try { while (await Frame(client).ConfigureAwait(false)) { } }
                     finally { Change(client, false); }
@@ -169,7 +150,6 @@ namespace BraraVex.Stubs
             for (string line; (line = await ReadLine(stream).ConfigureAwait(false)).Length > 0;)
             {
                 int colon = line.IndexOf(':');
-                if (headers.Count >= 64) throw new IOException("Too many headers.");
                 if (colon > 0) headers[line.Substring(0, colon).Trim()] = line.Substring(colon + 1).Trim();
             }
             string key, upgrade;
@@ -212,35 +192,30 @@ namespace BraraVex.Stubs
         }
 
         /// <summary>
-        /// Reads one client frame: a ping is answered with a pong of the same data, a close with a close
-        /// of the same status (and false, the client is gone); other frames are read and dropped. Client
-        /// frames must be masked; one of more than 64 KiB ends the connection.
+        /// Reads one client frame (masked, shorter than 126 bytes, as the launcher sends them): a close
+        /// is answered with a close of the same status (and false, the client is gone); other frames
+        /// are read and dropped.
         /// </summary>
         private static async Task<bool> Frame(Client client)
         {
             byte[] header = await ReadExact(client.Stream, 2).ConfigureAwait(false);
-            int opcode = header[0] & 15;
-            long length = header[1] & 127;
-            if (length >= 126)
-                length = (await ReadExact(client.Stream, length == 126 ? 2 : 8).ConfigureAwait(false)).Aggregate(0L, (total, value) => total << 8 | value);
-            if ((header[1] & 128) == 0 || length < 0 || length > 65536) throw new IOException("Not a client frame.");
+            int length = header[1] & 127;
+            if ((header[1] & 128) == 0 || length >= 126) throw new IOException("Not a client frame.");
             byte[] mask = await ReadExact(client.Stream, 4).ConfigureAwait(false);
-            byte[] payload = await ReadExact(client.Stream, (int)length).ConfigureAwait(false);
+            byte[] payload = await ReadExact(client.Stream, length).ConfigureAwait(false);
             for (int index = 0; index < payload.Length; index++) payload[index] ^= mask[index % 4];
-            if (opcode == 8) { Send(client, 8, payload.Take(2).ToArray()); return false; }
-            if (opcode == 9) Send(client, 10, payload);
-            return true;
+            if ((header[0] & 15) != 8) return true;
+            Send(client, 8, payload.Take(2).ToArray());
+            return false;
         }
 
-        /// <summary>One unmasked final frame; payloads up to 65535 bytes.</summary>
+        /// <summary>One unmasked final frame; payloads shorter than 126 bytes.</summary>
         private static void Send(Client client, int opcode, byte[] payload)
         {
-            int head = payload.Length < 126 ? 2 : 4;
-            byte[] frame = new byte[head + payload.Length];
+            byte[] frame = new byte[2 + payload.Length];
             frame[0] = (byte)(0x80 | opcode);
-            frame[1] = (byte)(head == 2 ? payload.Length : 126);
-            if (head == 4) { frame[2] = (byte)(payload.Length >> 8); frame[3] = (byte)payload.Length; }
-            payload.CopyTo(frame, head);
+            frame[1] = (byte)payload.Length;
+            payload.CopyTo(frame, 2);
             lock (client) client.Stream.Write(frame, 0, frame.Length);
         }
 
@@ -249,7 +224,7 @@ namespace BraraVex.Stubs
             List<byte> line = new List<byte>();
             for (byte[] one = new byte[1]; line.Count == 0 || line[line.Count - 1] != '\n';)
             {
-                if (line.Count > 8192 || await stream.ReadAsync(one, 0, 1).ConfigureAwait(false) == 0) throw new IOException("No request line.");
+                if (await stream.ReadAsync(one, 0, 1).ConfigureAwait(false) == 0) throw new IOException("No request line.");
                 line.Add(one[0]);
             }
             return Latin.GetString(line.ToArray()).TrimEnd('\r', '\n');
@@ -269,19 +244,13 @@ namespace BraraVex.Stubs
 
         public static int Main(string[] args)
         {
-            int port = 3001;
-            List<string> folders = new List<string>();
-            for (int index = 0; index < args.Length; index++)
+            const int port = 3001;
+            if (args.Length != 1 || !Directory.Exists(args[0]))
             {
-                if (args[index] != "--port") folders.Add(args[index]);
-                else if (index + 1 >= args.Length || !int.TryParse(args[++index], NumberStyles.None, CultureInfo.InvariantCulture, out port)) port = 0;
-            }
-            if (folders.Count != 1 || !Directory.Exists(folders[0]) || port < 1 || port > 65535)
-            {
-                Console.Error.WriteLine("Usage: mono DistributionServer.exe [--port N] FOLDER   (FOLDER: an existing folder to serve)");
+                Console.Error.WriteLine("Usage: mono DistributionServer.exe FOLDER   (FOLDER: an existing folder to serve)");
                 return 2;
             }
-            DistributionServer server = new DistributionServer(folders[0], port);
+            DistributionServer server = new DistributionServer(args[0], port);
             server.Served += (request, status) => Console.WriteLine("{0}: {1}", request, status);
             server.Online += count => Console.WriteLine("presence: {0} connected", count);
             try { server.Start(); }

@@ -7,7 +7,7 @@
 // channel than the account's (a Steam ticket present or missing) is refused naming
 // AccountClientMismatch; a Steam ticket is accepted only when it is the steam_api64 stand-in's (it
 // starts with the Steam id followed by ':'). Tests host it in-process; Main runs it on its own:
-//   mono LoginServer.exe [--port N] name:password:channel ...
+//   mono LoginServer.exe name:password:channel ...
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -24,13 +24,12 @@ using Org.BouncyCastle.Crypto.Parameters;
 
 namespace BraraVex.Stubs
 {
-    internal sealed class LoginServer : IDisposable
+    internal sealed class LoginServer
     {
         public const uint WrongCredentials = 0x101, ChannelMismatch = 0x102, TicketRefused = 0x103;
         private static readonly Encoding Latin = Encoding.GetEncoding(28591);
         private readonly int port;
         private readonly List<Account> accounts = new List<Account>();
-        private readonly SemaphoreSlim connections = new SemaphoreSlim(8);
         private readonly CancellationTokenSource stopping = new CancellationTokenSource();
         private readonly object gate = new object();
         private TcpListener listener;
@@ -69,22 +68,16 @@ namespace BraraVex.Stubs
         public void Start()
         {
             listener = new TcpListener(IPAddress.Loopback, port);
-            // A test run starts and stops the server on the same port many times; connections it
-            // closed may still wait in TIME_WAIT.
-            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             accepting = Task.Run(Accept);
         }
 
         public void Stop()
         {
-            if (stopping.IsCancellationRequested) return;
             stopping.Cancel();
             listener?.Stop();
             try { accepting?.Wait(TimeSpan.FromSeconds(5)); } catch (AggregateException) { }
         }
-
-        public void Dispose() { Stop(); }
 
         private async Task Accept()
         {
@@ -94,18 +87,14 @@ namespace BraraVex.Stubs
                 try { client = await listener.AcceptTcpClientAsync().ConfigureAwait(false); }
                 catch (Exception) when (stopping.IsCancellationRequested) { return; }
                 catch (SocketException) { continue; }
-                // At most 8 connections are served at once; further ones are closed at once.
-                if (!connections.Wait(0)) { client.Close(); continue; }
-                _ = Task.Run(() => Serve(client)).ContinueWith(task => connections.Release());
+                _ = Task.Run(() => Serve(client));
             }
         }
 
         private async Task Serve(TcpClient client)
         {
-            // A connection gets 30 seconds; closing the socket ends any pending read.
+            // Closing the socket ends any pending read.
             using (client)
-            using (CancellationTokenSource timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
-            using (timeout.Token.Register(client.Close))
             using (stopping.Token.Register(client.Close))
             {
                 try
@@ -281,24 +270,19 @@ namespace BraraVex.Stubs
 
         public static int Main(string[] args)
         {
-            int port = 12000;
-            List<string> accounts = new List<string>();
-            for (int index = 0; index < args.Length; index++)
+            const int port = 12000;
+            if (args.Length == 0)
             {
-                if (args[index] != "--port") accounts.Add(args[index]);
-                else if (index + 1 >= args.Length || !int.TryParse(args[++index], NumberStyles.None, CultureInfo.InvariantCulture, out port)) port = 0;
-            }
-            if (accounts.Count == 0 || port < 1 || port > 65535)
-            {
-                Console.Error.WriteLine("Usage: mono LoginServer.exe [--port N] name:password:channel ...   (channel: official or steam)");
+                Console.Error.WriteLine("Usage: mono LoginServer.exe name:password:channel ...   (channel: official or steam)");
                 return 2;
             }
             LoginServer server;
-            try { server = new LoginServer(port, accounts.ToArray()); }
+            try { server = new LoginServer(port, args); }
             catch (ArgumentException error) { Console.Error.WriteLine(error.Message); return 2; }
             server.Answered += login => Console.WriteLine("{0} via {1}: result 0x{2:x}{3}", login.Name, login.Channel, login.Result,
                 login.Ticket == null ? "" : ", ticket " + login.Ticket);
-            server.Start();
+            try { server.Start(); }
+            catch (SocketException error) { Console.Error.WriteLine(error.Message); return 1; }
             Console.WriteLine("Login server stand-in listening on 127.0.0.1:{0} for {1}. Ctrl+C stops it.", port,
                 string.Join(", ", server.accounts.Select(account => account.Name + " (" + account.Channel + ")")));
             Thread.Sleep(Timeout.Infinite);

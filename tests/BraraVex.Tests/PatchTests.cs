@@ -9,9 +9,6 @@ using BraraVex;
 using BraraVex.Stubs;
 using Xunit;
 
-// The distribution server stand-in takes the port of ZALRINEX_DISTRIBUTION_URL (test.runsettings), so
-// every test that serves it belongs to this collection and none run at the same time.
-[Collection("distribution server")]
 public sealed class PatchTests : IDisposable
 {
     private readonly string root = Temporary(), profile = Temporary(), site = Temporary(), data, live, served;

@@ -12,8 +12,6 @@ using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Security;
 using Xunit;
 
-// Serves the feed on the port of ZALRINEX_DISTRIBUTION_URL, like PatchTests.
-[Collection("distribution server")]
 public sealed class UpdateTests : IDisposable
 {
     private readonly string folder = Path.Combine(Path.GetTempPath(), "update-tests-" + Guid.NewGuid().ToString("N")), feed;
