@@ -40,13 +40,15 @@ namespace Microsoft.Web.WebView2.Core
         internal static async Task<DevToolsConnection> Start(string executable, string userDataFolder, string arguments)
         {
             // Chromium keeps password saving and autofill as profile preferences read at its start, so the
-            // views' IsPasswordAutosaveEnabled and IsGeneralAutofillEnabled (off in every view) are applied here.
+            // views' IsPasswordAutosaveEnabled and IsGeneralAutofillEnabled (off in every view) are applied
+            // here, with translation, which WebView2 never offers.
             string preferencesFile = Path.Combine(userDataFolder, "Default", "Preferences");
             Directory.CreateDirectory(Path.GetDirectoryName(preferencesFile));
             var preferences = (File.Exists(preferencesFile) ? Json.DeserializeObject(File.ReadAllText(preferencesFile)) as Dictionary<string, object> : null) ??
                 new Dictionary<string, object>();
             preferences["credentials_enable_service"] = false;
             preferences["autofill"] = new { profile_enabled = false, credit_card_enabled = false };
+            preferences["translate"] = new { enabled = false };
             File.WriteAllText(preferencesFile, Json.Serialize(preferences));
             string portFile = Path.Combine(userDataFolder, "DevToolsActivePort");
             var switches = new List<string> { "--user-data-dir=" + userDataFolder, "--no-first-run", "--no-default-browser-check",

@@ -412,7 +412,7 @@ namespace Microsoft.Web.WebView2.WinForms
     {
         private readonly System.Windows.Forms.Timer follow = new System.Windows.Forms.Timer { Interval = 100 };
         private Rectangle placed;
-        private bool shown, moving;
+        private bool shown, moving, raise, pageFocused;
 
         public CoreWebView2 CoreWebView2 { get; private set; }
         public Color DefaultBackgroundColor { get { return BackColor; } set { BackColor = value; } }
@@ -422,6 +422,7 @@ namespace Microsoft.Web.WebView2.WinForms
             if (CoreWebView2 != null) return;
             environment = environment ?? await CoreWebView2Environment.CreateAsync();
             CoreWebView2 = await CoreWebView2.Open(environment, SynchronizationContext.Current);
+            FindForm().Activated += delegate { raise = true; };
             follow.Tick += delegate { Follow(); };
             follow.Start();
             Follow();
@@ -445,18 +446,35 @@ namespace Microsoft.Web.WebView2.WinForms
 
         // Lays the Chromium window over the control, or moves it off screen while the control is hidden.
         // Under a window manager the minimised state hides it (and must be left before a move); without
-        // one only the move off screen does. A step that fails is tried again on the next tick.
+        // one only the move off screen does. While the control shows, the window's state and bounds are
+        // read on every tick, so whatever an earlier step left (minimised, moved away, failed) is laid
+        // right again. The window is raised when it is shown and whenever its form is activated (a window
+        // manager raises the form over it then; Mono does not raise Activated every time, so the active
+        // form is checked too). An open dialog stays in front: when the page is raised or takes the focus,
+        // the dialog is activated again, as Windows does for a dialog's disabled owner.
         private async void Follow()
         {
             bool visible = OnScreen();
             Rectangle target = visible ? RectangleToScreen(ClientRectangle) : new Rectangle(-32000, -32000, Math.Max(Width, 200), Math.Max(Height, 200));
-            if (moving || (target == placed && visible == shown)) return;
+            if (moving || (!visible && target == placed && !shown)) return;
             moving = true;
             try {
-                if (visible && !shown) await SetWindowBounds(new { windowState = "normal" });
-                await SetWindowBounds(new { left = target.X, top = target.Y, width = Math.Max(target.Width, 1), height = Math.Max(target.Height, 1) });
+                var window = visible ? (Dictionary<string, object>)(await CoreWebView2.Call("Browser.getWindowBounds", new { windowId = CoreWebView2.WindowId }))["bounds"] : null;
+                bool normal = window != null && (string)window["windowState"] == "normal";
+                if (visible && !normal) await SetWindowBounds(new { windowState = "normal" });
+                if (!normal || target != new Rectangle((int)window["left"], (int)window["top"], (int)window["width"], (int)window["height"]))
+                    await SetWindowBounds(new { left = target.X, top = target.Y, width = Math.Max(target.Width, 1), height = Math.Max(target.Height, 1) });
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal && form.Visible);
+                bool raised = visible && (!shown || raise || Form.ActiveForm == FindForm());
                 if (!visible) await SetWindowBounds(new { windowState = "minimized" });
-                else if (!shown) await CoreWebView2.Call("Page.bringToFront");
+                else if (raised) {
+                    raise = false;
+                    await CoreWebView2.Call("Page.bringToFront");
+                }
+                bool focused = visible && dialog != null && true.Equals(((Dictionary<string, object>)(await CoreWebView2.Call("Runtime.evaluate",
+                    new { expression = "document.hasFocus()" }))["result"])["value"]);
+                if (visible && dialog != null && (raised || (focused && !pageFocused))) dialog.Activate();
+                pageFocused = focused;
                 placed = target; shown = visible;
             } catch (Exception error) when (error is InvalidOperationException || error is IOException) {
             } finally { moving = false; }
