@@ -464,16 +464,16 @@ namespace Microsoft.Web.WebView2.WinForms
                 if (visible && !normal) await SetWindowBounds(new { windowState = "normal" });
                 if (!normal || target != new Rectangle((int)window["left"], (int)window["top"], (int)window["width"], (int)window["height"]))
                     await SetWindowBounds(new { left = target.X, top = target.Y, width = Math.Max(target.Width, 1), height = Math.Max(target.Height, 1) });
-                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal && form.Visible);
+                Form dialog = visible ? Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal && form.Visible) : null;
                 bool raised = visible && (!shown || raise || Form.ActiveForm == FindForm());
                 if (!visible) await SetWindowBounds(new { windowState = "minimized" });
                 else if (raised) {
                     raise = false;
                     await CoreWebView2.Call("Page.bringToFront");
                 }
-                bool focused = visible && dialog != null && true.Equals(((Dictionary<string, object>)(await CoreWebView2.Call("Runtime.evaluate",
+                bool focused = dialog != null && true.Equals(((Dictionary<string, object>)(await CoreWebView2.Call("Runtime.evaluate",
                     new { expression = "document.hasFocus()" }))["result"])["value"]);
-                if (visible && dialog != null && (raised || (focused && !pageFocused))) dialog.Activate();
+                if (dialog != null && (raised || (focused && !pageFocused))) dialog.Activate();
                 pageFocused = focused;
                 placed = target; shown = visible;
             } catch (Exception error) when (error is InvalidOperationException || error is IOException) {
