@@ -62,7 +62,9 @@ namespace BraraVex
                 string path = Path.Combine(directory, "machine-id.json");
                 if (File.Exists(path))
                 {
-                    IDictionary<string, object> saved = Common.Object(Common.Json().DeserializeObject(File.ReadAllText(path)));
+                    IDictionary<string, object> saved;
+                    try { saved = Common.Object(Common.Json().DeserializeObject(File.ReadAllText(path))); }
+                    catch (Exception error) when (error is ArgumentException || error is InvalidOperationException) { saved = new Dictionary<string, object>(); }
                     Guid parsed; string saved2 = Common.Text(saved, "part2");
                     if (Guid.TryParse(Common.Text(saved, "uuid"), out parsed) && Regex.IsMatch(saved2, "^[0-9A-F]{32}$"))
                         return parsed.ToString("B").ToUpperInvariant() + ":{" + saved2 + "}";

@@ -433,8 +433,10 @@ namespace BraraVex {
                     return true;
                 case "export":
                     using (var save = new SaveFileDialog { FileName = "config.json", Filter = "JSON (*.json)|*.json" })
-                        if (save.ShowDialog(this) == DialogResult.OK) Common.WriteJson(save.FileName, classic.Export());
-                    ClassicEvent("output", true);
+                        if (save.ShowDialog(this) == DialogResult.OK) {
+                            Common.WriteJson(save.FileName, classic.Export());
+                            ClassicEvent("output", true);
+                        }
                     return true;
                 case "import":
                     using (var open = new OpenFileDialog { Filter = "JSON (*.json)|*.json" }) {

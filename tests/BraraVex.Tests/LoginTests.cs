@@ -39,6 +39,16 @@ public class LoginTests : IDisposable
     }
 
     [Fact]
+    public async Task DamagedMachineIdIsMadeAgain()
+    {
+        var file = Path.Combine(data, "machine-id.json");
+        File.WriteAllText(file, "{\"uuid\":\"\0\0\0\0");
+        await GameLaunch.Wizard(root, data, "alice", "secret", "official", false);
+        Assert.Matches("\"part2\":\"[0-9A-F]{32}\"", File.ReadAllText(file));
+        Assert.Equal("alice", (await ClientArguments()).Last());
+    }
+
+    [Fact]
     public async Task SteamLoginCarriesTheSteamTicket()
     {
         await GameLaunch.Wizard(root, data, "bob", "secret", "steam", true);
