@@ -294,8 +294,8 @@ namespace BraraVex
         }
         internal static string FindWizard(string steamRoot)
         {
-            var stable = Common.Object(ParseVdf(ReadSmall(Path.Combine(steamRoot, "steamapps", "libraryfolders.vdf"))));
-            var folders = Common.Object(Common.Get(stable, "libraryfolders"));
+            var libraryFolders = Common.Object(ParseVdf(ReadSmall(Path.Combine(steamRoot, "steamapps", "libraryfolders.vdf"))));
+            var folders = Common.Object(Common.Get(libraryFolders, "libraryfolders"));
             // Library entries with numeric keys are tried first when their "apps" list contains
             // the app id. The Steam root is appended last, and duplicates are removed
             // case-insensitively.

@@ -65,9 +65,9 @@ namespace BraraVex
                     IDictionary<string, object> saved;
                     try { saved = Common.Object(Common.Json().DeserializeObject(File.ReadAllText(path))); }
                     catch (Exception error) when (error is ArgumentException || error is InvalidOperationException) { saved = new Dictionary<string, object>(); }
-                    Guid parsed; string saved2 = Common.Text(saved, "part2");
-                    if (Guid.TryParse(Common.Text(saved, "uuid"), out parsed) && Regex.IsMatch(saved2, "^[0-9A-F]{32}$"))
-                        return parsed.ToString("B").ToUpperInvariant() + ":{" + saved2 + "}";
+                    Guid parsed; string part2 = Common.Text(saved, "part2");
+                    if (Guid.TryParse(Common.Text(saved, "uuid"), out parsed) && Regex.IsMatch(part2, "^[0-9A-F]{32}$"))
+                        return parsed.ToString("B").ToUpperInvariant() + ":{" + part2 + "}";
                 }
                 Guid uuid;
                 if (!Guid.TryParse(Registry.GetValue("HKEY_CURRENT_USER\\Software\\KingsIsle", "UUID", "") as string, out uuid))
@@ -336,26 +336,26 @@ namespace BraraVex
             // string ends right before that length and has its own 2-byte length in front.
             // Example: with ticketOffset 100 and a 17-character id, the ticket length is at 98,
             // the identity at 81 and its length at 79.
-            int ticketLength = ticketOffset - 2;
-            int identityOffset = ticketLength - templateId.Length;
-            int oldTicket = BitConverter.ToUInt16(rest, ticketLength);
+            int ticketLengthOffset = ticketOffset - 2;
+            int identityOffset = ticketLengthOffset - templateId.Length;
+            int oldTicketLength = BitConverter.ToUInt16(rest, ticketLengthOffset);
             int identityLength = BitConverter.ToUInt16(rest, identityOffset - 2);
             // The template's current ticket must fit before the end of rest, and the identity
             // found there must match templateId exactly. Otherwise the layout is not the expected
             // one, and the caller falls back to a non-Steam login.
-            if (oldTicket == 0 || oldTicket > rest.Length - ticketOffset ||
+            if (oldTicketLength == 0 || oldTicketLength > rest.Length - ticketOffset ||
                 identityLength != identity.Length ||
                 Latin.GetString(rest, identityOffset, identityLength) != templateId)
                 throw new SteamFallbackException(
                     "Steam 认证数据与当前游戏协议不兼容。");
 
-            int tail = ticketOffset + oldTicket;
+            int tail = ticketOffset + oldTicketLength;
             // Only the ticket changes length. Example: rest of 300 bytes, old ticket 200, new
             // ticket 234 gives 334 bytes.
-            byte[] result = new byte[rest.Length - oldTicket + ticket.Length];
+            byte[] result = new byte[rest.Length - oldTicketLength + ticket.Length];
             Buffer.BlockCopy(rest, 0, result, 0, identityOffset);
             identity.CopyTo(result, identityOffset);
-            BitConverter.GetBytes((ushort)ticket.Length).CopyTo(result, ticketLength);
+            BitConverter.GetBytes((ushort)ticket.Length).CopyTo(result, ticketLengthOffset);
             ticket.CopyTo(result, ticketOffset);
             Buffer.BlockCopy(
                 rest,

@@ -334,9 +334,9 @@ namespace BraraVex {
                 }
                 case "writePatchVersion":
                     if (gameJob.CurrentCount == 0) throw new InvalidOperationException(UiLocale.Text("正在使用补丁。"));
-                    string uri = Arg(args, 1);
-                    if (!Regex.IsMatch(uri, @"^\d{1,8}(\.\d{1,8}){2,3}$")) throw new ArgumentException(UiLocale.Text("无效的补丁版本。"));
-                    File.WriteAllText(classic.PatchFile(Arg(args, 0), VersionMarker), uri);
+                    string version = Arg(args, 1);
+                    if (!Regex.IsMatch(version, @"^\d{1,8}(\.\d{1,8}){2,3}$")) throw new ArgumentException(UiLocale.Text("无效的补丁版本。"));
+                    File.WriteAllText(classic.PatchFile(Arg(args, 0), VersionMarker), version);
                     return true;
                 case "deletePatchFile": {
                     if (gameJob.CurrentCount == 0) throw new InvalidOperationException(UiLocale.Text("正在使用补丁。"));
