@@ -305,7 +305,7 @@ namespace BraraVex
             {
                 if (!Path.IsPathRooted(row) || !Directory.Exists(row)) continue;
                 var steamapps = Path.Combine(row, "steamapps");
-                var manifest = Common.Object(Common.Get(Common.Object(ParseVdf(ReadSmall(Path.Combine(steamapps, "appmanifest_799960.acf")))), "AppState"));
+                var manifest = Common.Object(Common.Get(Common.Object(ParseVdf(ReadSmall(Path.Combine(steamapps, "appmanifest_" + WizardAppId + ".acf")))), "AppState"));
                 if (Common.Text(manifest, "appid") != WizardAppId) continue;
                 var directory = Common.Text(manifest, "installdir");
                 // installdir must be a single plain folder name, so the combined path stays under

@@ -154,8 +154,8 @@ namespace BraraVex
             }
             // When the steam: URI cannot be opened, steam.exe in the Steam folder is started
             // directly instead.
-            try { openUri("steam://run/799960"); }
-            catch (Win32Exception) { Run(Path.Combine(steam, "steam.exe"), new[] { "-applaunch", "799960" }); }
+            try { openUri("steam://run/" + SteamLibrary.WizardAppId); }
+            catch (Win32Exception) { Run(Path.Combine(steam, "steam.exe"), new[] { "-applaunch", SteamLibrary.WizardAppId }); }
         }
 
         // Quote only the command-line parameters; never reconstruct a

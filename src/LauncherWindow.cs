@@ -267,7 +267,7 @@ namespace BraraVex {
             }));
             core.SetVirtualHostNameToFolderMapping("zalrinex-images.example", imageRoot,
                 CoreWebView2HostResourceAccessKind.DenyCors);
-            core.AddWebResourceRequestedFilter("https://zalrinex-service.example/_service/*",
+            core.AddWebResourceRequestedFilter(Common.ContentBridge + "/*",
                 CoreWebView2WebResourceContext.All, CoreWebView2WebResourceRequestSourceKinds.Document);
             core.WebResourceRequested += PublicContent;
             tray = new NotifyIcon { Icon = Icon ?? SystemIcons.Application, Text = "BraraVex", Visible = true };
@@ -547,7 +547,7 @@ namespace BraraVex {
                     string target = Common.Distribution + path + request.Query;
                     if (!image) {
                         string text = (await Common.ReadText(target, 1024 * 1024, timeout.Token))
-                            .Replace(Common.Distribution + "/img/", "https://zalrinex-service.example/_service/img/");
+                            .Replace(Common.Distribution + "/img/", Common.ContentBridge + "/img/");
                         e.Response = environment.CreateWebResourceResponse(
                             new MemoryStream(Common.Utf8.GetBytes(text)), 200, "OK",
                             Cors + "Content-Type: application/json; charset=utf-8\r\nX-Content-Type-Options: nosniff");

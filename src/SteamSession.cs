@@ -14,23 +14,23 @@ sealed class SteamFallbackException:InvalidOperationException{public SteamFallba
 sealed class SteamSession:IDisposable{
 const string Library="steam_api64.dll";
 [StructLayout(LayoutKind.Sequential)]private struct Callback{public int User;public int Kind;public IntPtr Data;public int Size;}
-[DllImport("steam_api64.dll",CallingConvention=CallingConvention.Cdecl)]static extern int SteamAPI_InitFlat(StringBuilder error);
-[DllImport("steam_api64.dll",CallingConvention=CallingConvention.Cdecl)]static extern void SteamAPI_Shutdown();
-[DllImport("steam_api64.dll",CallingConvention=CallingConvention.Cdecl)]static extern IntPtr SteamAPI_SteamUser_v023();
-[DllImport("steam_api64.dll",CallingConvention=CallingConvention.Cdecl)]static extern ulong SteamAPI_ISteamUser_GetSteamID(IntPtr self);
-[DllImport("steam_api64.dll",CallingConvention=CallingConvention.Cdecl)]static extern uint SteamAPI_ISteamUser_GetAuthTicketForWebApi(IntPtr self,string identity);
-[DllImport("steam_api64.dll",CallingConvention=CallingConvention.Cdecl)]static extern void SteamAPI_ISteamUser_CancelAuthTicket(IntPtr self,uint token);
-[DllImport("steam_api64.dll",CallingConvention=CallingConvention.Cdecl)]static extern int SteamAPI_GetHSteamPipe();
-[DllImport("steam_api64.dll",CallingConvention=CallingConvention.Cdecl)]static extern void SteamAPI_ManualDispatch_Init();
-[DllImport("steam_api64.dll",CallingConvention=CallingConvention.Cdecl)]static extern void SteamAPI_ManualDispatch_RunFrame(int pipe);
-[DllImport("steam_api64.dll",CallingConvention=CallingConvention.Cdecl)][return:MarshalAs(UnmanagedType.I1)]static extern bool SteamAPI_ManualDispatch_GetNextCallback(int pipe,out Callback callback);
-[DllImport("steam_api64.dll",CallingConvention=CallingConvention.Cdecl)]static extern void SteamAPI_ManualDispatch_FreeLastCallback(int pipe);
+[DllImport(Library,CallingConvention=CallingConvention.Cdecl)]static extern int SteamAPI_InitFlat(StringBuilder error);
+[DllImport(Library,CallingConvention=CallingConvention.Cdecl)]static extern void SteamAPI_Shutdown();
+[DllImport(Library,CallingConvention=CallingConvention.Cdecl)]static extern IntPtr SteamAPI_SteamUser_v023();
+[DllImport(Library,CallingConvention=CallingConvention.Cdecl)]static extern ulong SteamAPI_ISteamUser_GetSteamID(IntPtr self);
+[DllImport(Library,CallingConvention=CallingConvention.Cdecl)]static extern uint SteamAPI_ISteamUser_GetAuthTicketForWebApi(IntPtr self,string identity);
+[DllImport(Library,CallingConvention=CallingConvention.Cdecl)]static extern void SteamAPI_ISteamUser_CancelAuthTicket(IntPtr self,uint token);
+[DllImport(Library,CallingConvention=CallingConvention.Cdecl)]static extern int SteamAPI_GetHSteamPipe();
+[DllImport(Library,CallingConvention=CallingConvention.Cdecl)]static extern void SteamAPI_ManualDispatch_Init();
+[DllImport(Library,CallingConvention=CallingConvention.Cdecl)]static extern void SteamAPI_ManualDispatch_RunFrame(int pipe);
+[DllImport(Library,CallingConvention=CallingConvention.Cdecl)][return:MarshalAs(UnmanagedType.I1)]static extern bool SteamAPI_ManualDispatch_GetNextCallback(int pipe,out Callback callback);
+[DllImport(Library,CallingConvention=CallingConvention.Cdecl)]static extern void SteamAPI_ManualDispatch_FreeLastCallback(int pipe);
 IntPtr user;uint handle;public ulong Id{get;private set;}public byte[] Ticket{get;private set;}
 public static SteamSession Open(){
 var appId=Environment.GetEnvironmentVariable("SteamAppId");var gameId=Environment.GetEnvironmentVariable("SteamGameId");
 // These variables are set only for the duration of SteamAPI_InitFlat. The finally block restores
 // the earlier values, and a null value removes the variable.
-Environment.SetEnvironmentVariable("SteamAppId","799960");Environment.SetEnvironmentVariable("SteamGameId","799960");
+Environment.SetEnvironmentVariable("SteamAppId",SteamLibrary.WizardAppId);Environment.SetEnvironmentVariable("SteamGameId",SteamLibrary.WizardAppId);
 // If reading the ticket fails, the session is disposed so the API is shut down before the
 // exception escapes.
 try{var code=SteamAPI_InitFlat(new StringBuilder(1024));if(code!=0)throw new SteamFallbackException(InitFailure(code));var session=new SteamSession();try{session.ReadTicket();return session;}catch{session.Dispose();throw;}}
