@@ -116,7 +116,7 @@ if(!owns)return;
 // Failing to auto-detect the game folder is ignored on purpose, because the window can still open
 // without it. Offline recovery appends both flags, and Distinct keeps them from doubling on
 // repeated recoveries.
-try{var state=new LocalState(profile,legacyPath);try{if(!GameLaunch.IsWizardRoot(state.Settings.wizardRoot)){var detected=SteamLibrary.FindWizard(SteamLibrary.Find());state.Settings.wizardRoot=detected;state.Save();}}catch(Exception){ }using(var window=new LauncherWindow(state,legacyPath,safeGraphics,offline)){Application.Run(window);relaunch=window.RelaunchRequested;if(window.OfflineRecoveryRequested)relaunchArgs=args.Concat(new[]{"--offline","--safe-graphics"}).Distinct().ToArray();}}
+try{var state=new LocalState(profile,legacyPath);try{if(!GameLaunch.IsWizardRoot(state.Settings.wizardRoot)){state.Settings.wizardRoot=SteamLibrary.FindWizard(SteamLibrary.Find());state.Save();}}catch(Exception){ }using(var window=new LauncherWindow(state,legacyPath,safeGraphics,offline)){Application.Run(window);relaunch=window.RelaunchRequested;if(window.OfflineRecoveryRequested)relaunchArgs=args.Concat(new[]{"--offline","--safe-graphics"}).Distinct().ToArray();}}
 catch(Exception ex){MessageBox.Show(UiLocale.Text("BraraVex 启动失败。\n")+ex.Message,"BraraVex",MessageBoxButtons.OK,MessageBoxIcon.Error);}
 }
 // The relaunch happens after the using block has released the mutex, so the new process can take

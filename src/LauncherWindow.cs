@@ -468,7 +468,7 @@ namespace BraraVex {
             }
         }
 
-        private static object LocalProcess(System.Action action) {
+        private static object LocalProcess(Action action) {
             try { action(); return new { ok = true }; }
             catch (Exception error) { return new { ok = false, message = error.Message }; }
         }
@@ -651,8 +651,7 @@ namespace BraraVex {
                 Row("账号", user); Row("密码", password); Row("账号渠道", channels); Row("启动方式", tracking);
                 savedTracking = Common.Get(previous, "steamMode") as bool?;
                 accounts.SelectedIndexChanged += delegate {
-                    var selected = (KeyValuePair<string, string>)accounts.SelectedItem;
-                    string id = selected.Key;
+                    string id = ((KeyValuePair<string, string>)accounts.SelectedItem).Key;
                     bool direct = id.Length == 0;
                     user.Enabled = password.Enabled = channels.Enabled = direct;
                     Account account = direct ? null : data.Find(id);
@@ -918,10 +917,9 @@ namespace BraraVex {
             startupDeadline.Start();
             try {
                 startupStage = "webview-environment";
-                CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(null,
+                environment = await CoreWebView2Environment.CreateAsync(null,
                     Path.Combine(data.DirectoryPath, "webview"),
                     new CoreWebView2EnvironmentOptions(safeGraphics ? "--disable-gpu" : "", null, null, false, null));
-                this.environment = environment;
                 if (shutdown.IsCancellationRequested) return;
                 webViewVersion = environment.BrowserVersionString;
                 startupStage = "webview-controller";
