@@ -84,7 +84,7 @@ if(MessageBox.Show(owner,UiLocale.Text("下载 BraraVex ")+version+"？",UiLocal
 var directory=Path.Combine(Path.GetTempPath(),"BraraVex-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(directory);var setup=Path.Combine(directory,file);var started=false;
 // Both the SHA-256 returned by the download and the on-disk length must match the signed manifest
 // before the installer can be run.
-try{string download;using(var timeout=new CancellationTokenSource(TimeSpan.FromMinutes(5)))download=await Common.Download(Feed+file,setup,size,null,timeout.Token);if(download!=hash||new FileInfo(setup).Length!=size)throw new InvalidDataException(UiLocale.Text("安装包校验失败。"));
+try{string downloadHash;using(var timeout=new CancellationTokenSource(TimeSpan.FromMinutes(5)))downloadHash=await Common.Download(Feed+file,setup,size,null,timeout.Token);if(downloadHash!=hash||new FileInfo(setup).Length!=size)throw new InvalidDataException(UiLocale.Text("安装包校验失败。"));
 if(MessageBox.Show(owner,UiLocale.Text("更新已校验。退出启动器并打开安装程序？"),UiLocale.Text("BraraVex 更新"),MessageBoxButtons.YesNo)==DialogResult.Yes)
 {
 using(var process=Process.Start(new ProcessStartInfo{FileName=setup,UseShellExecute=true}))

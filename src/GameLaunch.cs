@@ -132,13 +132,13 @@ namespace BraraVex
         }
 
         internal static async Task WizardThroughSteam(
-            string steam,
+            string steamRoot,
             LanguagePatches patches,
             string language,
             bool offline,
             Action<string> openUri)
         {
-            string root = SteamLibrary.FindWizard(steam);
+            string root = SteamLibrary.FindWizard(steamRoot);
             try
             {
                 await patches.Activate(root, language, offline);
@@ -155,7 +155,7 @@ namespace BraraVex
             // When the steam: URI cannot be opened, steam.exe in the Steam folder is started
             // directly instead.
             try { openUri("steam://run/" + SteamLibrary.WizardAppId); }
-            catch (Win32Exception) { Run(Path.Combine(steam, "steam.exe"), new[] { "-applaunch", SteamLibrary.WizardAppId }); }
+            catch (Win32Exception) { Run(Path.Combine(steamRoot, "steam.exe"), new[] { "-applaunch", SteamLibrary.WizardAppId }); }
         }
 
         // Quote only the command-line parameters; never reconstruct a
