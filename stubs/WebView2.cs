@@ -451,7 +451,8 @@ namespace Microsoft.Web.WebView2.WinForms
         // right again. The window is raised when it is shown and whenever its form is activated (a window
         // manager raises the form over it then; Mono does not raise Activated every time, so the active
         // form is checked too). An open dialog stays in front: when the page is raised or takes the focus,
-        // the dialog is activated again, as Windows does for a dialog's disabled owner.
+        // the dialog is raised (without a window manager activating does not raise) and activated again,
+        // as Windows does for a dialog's disabled owner.
         private async void Follow()
         {
             bool visible = OnScreen();
@@ -473,7 +474,7 @@ namespace Microsoft.Web.WebView2.WinForms
                 }
                 bool focused = dialog != null && true.Equals(((Dictionary<string, object>)(await CoreWebView2.Call("Runtime.evaluate",
                     new { expression = "document.hasFocus()" }))["result"])["value"]);
-                if (dialog != null && (raised || (focused && !pageFocused))) dialog.Activate();
+                if (dialog != null && (raised || (focused && !pageFocused))) { dialog.BringToFront(); dialog.Activate(); }
                 pageFocused = focused;
                 placed = target; shown = visible;
             } catch (Exception error) when (error is InvalidOperationException || error is IOException) {
